@@ -200,7 +200,7 @@ internal static class UiFonts
 
     /// <summary>โลโก้ + ตัวไทย ฝังในไฟล์เดียว คอมพิวเตอร์เครื่องไหนก็เห็นแม้ไม่มีฟอนต์นั้น</summary>
     public static Font Marker(float s) { return Get("Permanent Marker", s, FontStyle.Regular, "Segoe UI"); }
-    public static Font Body(float s, FontStyle st) { return Get("Sarabun", s, st, "Tahoma"); }
+    public static Font Body(float s, FontStyle st = FontStyle.Regular) { return Get("Sarabun", s, st, "Tahoma"); }
 }
 
 internal class LoaderForm : Form
@@ -260,7 +260,7 @@ internal class LoaderForm : Form
 
     void Links(Control host, int y)
     {
-        Btn(host, "▶ เว็บไซต์ GarmeRa", 60, y, 180, Color.Transparent, Gold, Gold, (s, a) => Open(Hub.WebUrl));
+        Btn(host, "▶ เว็บไซต์ LazyTrader", 60, y, 180, Color.Transparent, Gold, Gold, (s, a) => Open(Hub.WebUrl));
         Btn(host, "▶ LINE OA", 248, y, 112, Color.Transparent, Gold, Gold, (s, a) => Open(Hub.LineUrl));
     }
 
