@@ -139,6 +139,14 @@ static class Tests {
                     T("v1331fix login -> download with no register", h.Registers == 0 && after.Ok && h.Downloads > prevDl);
                     T("v1331fix login shows step 2 (pc name)", f.FindText("เครื่อง: " + Environment.MachineName));
                     f.Dispose();
+                    // download button: Flow on a worker, result handed back to step 3
+                    ran.Clear();
+                    var df = new LoaderForm(); df.CreateControl(); var _dh = df.Handle;
+                    typeof(LoaderForm).GetMethod("StartDownload", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(df, null);
+                    for (int i = 0; i < 100 && !df.FindText("ตรวจสอบ SHA256 ผ่าน"); i++) { Thread.Sleep(100); Application.DoEvents(); }
+                    T("download button : step 3 shows SHA256 ok, installer ran once", df.FindText("ตรวจสอบ SHA256 ผ่าน") && ran.Count == 1);
+                    foreach (string p in ran) File.Delete(p);
+                    df.Dispose();
                     // sha mismatch -> hard thai error, NOT ran, file removed
                     ran.Clear();
                     h.LatestJson = Signed("1.0.13", h.Base + "/dl/LazyTrader_MT5_Setup_v1.0.13.exe", new string('0', 64), h.Key);
@@ -172,6 +180,11 @@ static class Tests {
                 // v1331fix: loader has NO prices/purchase/assets/referral/profit
                 T("v1331fix ui no ราคา/ซื้อ/คอร์ส/IB/กำไร", !lf.FindText("ราคา") && !lf.FindText("ซื้อ") && !lf.FindText("คอร์ส") && !lf.FindText("IB") && !lf.FindText("กำไร") && lf.FindText("ปลดล็อก"));
                 lf.Dispose();
+                string shots = Path.Combine(Path.GetTempPath(), "lt_loader_shots_" + Guid.NewGuid().ToString("N"));
+                bool shotsOk = LoaderForm.Shots(shots) == 0;
+                for (int n = 1; n <= 4; n++) shotsOk &= File.Exists(Path.Combine(shots, "loader_step" + n + ".png"));
+                T("shots : loader_step1..4.png", shotsOk);
+                try { Directory.Delete(shots, true); } catch { }
             } catch (Exception ex) { T("unhandled " + ex.Message, false); }
         } finally { Hub.Base = save; Hub.Runner = saveR; Hub.PubKey = savedPub; }
         sb.AppendLine(fail == 0 ? "ALL PASS " + total : "FAIL " + fail + " / " + total);
