@@ -151,8 +151,8 @@ internal static class Hub
             if (status != null) status("กำลังตรวจสอบไฟล์...");
             if (!string.Equals(Sha256File(dest), l.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
             { res.Error = ErrSha; TryDel(dest); return res; }
-            res.Path = dest; res.Ok = true;
             Runner(dest);
+            res.Path = dest; res.Ok = true;
             return res;
         }
         catch (Exception ex) { res.Error = ex is WebException ? ErrNet : ErrGen; res.Retry = ex is WebException; TryDel(dest); return res; }
@@ -463,11 +463,13 @@ internal class Chip : Control
         g.Clear(Parent.BackColor);
         g.SmoothingMode = SmoothingMode.AntiAlias;
         using (Pen pen = new Pen(LoaderForm.Gold))
-            g.DrawPath(pen, Rounded(0, 0, Width - 1, Height - 1, Height / 2));
+        using (GraphicsPath gp = Rounded(0, 0, Width - 1, Height - 1, Height / 2))
+            g.DrawPath(pen, gp);
         g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
-        TextRenderer.DrawText(g, Text, UiFonts.Body(8.5f, FontStyle.Regular),
-            new Rectangle(0, 0, Width, Height), LoaderForm.Gold,
-            TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+        using (Font f = UiFonts.Body(8.5f, FontStyle.Regular))
+            TextRenderer.DrawText(g, Text, f,
+                new Rectangle(0, 0, Width, Height), LoaderForm.Gold,
+                TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
     }
 
     public static GraphicsPath Rounded(int x, int y, int w, int h, int r)

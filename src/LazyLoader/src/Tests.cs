@@ -72,8 +72,10 @@ static class Tests {
                 deny("tampered url", Signed("1.0.13.1", good, h.Sha, h.Key).Replace(good, h.Base + "/dl/evil.exe"));
                 deny("tampered sha", Signed("1.0.13.1", good, h.Sha, h.Key).Replace("\"" + h.Sha + "\"", "\"" + new string('0', 64) + "\""));
                 deny("tampered version", Signed("1.0.13.1", good, h.Sha, h.Key).Replace("\"1.0.13.1\"", "\"9.9.9\""));
-                var other = new RSACryptoServiceProvider(3072); other.PersistKeyInCsp = false; // not actual embedded key
-                deny("signed by other key", Signed("1.0.13.1", good, h.Sha, other));
+                using (var other = new RSACryptoServiceProvider(3072)) { // not actual embedded key
+                    other.PersistKeyInCsp = false;
+                    deny("signed by other key", Signed("1.0.13.1", good, h.Sha, other));
+                }
                 // verified sig but downloaded bytes don't match the signed sha
                 ran.Clear();
                 h.LatestJson = Signed("1.0.13.1", good, new string('0', 64), h.Key);
@@ -147,6 +149,11 @@ static class Tests {
                     T("download button : step 3 shows SHA256 ok, installer ran once", df.FindText("ตรวจสอบ SHA256 ผ่าน") && ran.Count == 1);
                     foreach (string p in ran) File.Delete(p);
                     df.Dispose();
+                    // installer won't start (elevation declined) -> error, not success
+                    Hub.Runner = p => { throw new System.ComponentModel.Win32Exception(1223); };
+                    var norun = Hub.Flow(tmp, null, null);
+                    T("installer start fails : not ok, thai error", !norun.Ok && norun.Error == Hub.ErrGen);
+                    Hub.Runner = p => { ran.Add(p); return true; };
                     // sha mismatch -> hard thai error, NOT ran, file removed
                     ran.Clear();
                     h.LatestJson = Signed("1.0.13", h.Base + "/dl/LazyTrader_MT5_Setup_v1.0.13.exe", new string('0', 64), h.Key);

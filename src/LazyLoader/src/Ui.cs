@@ -23,7 +23,7 @@ class Item : Panel {
         e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
         using (var p = new Pen(LoaderForm.Line)) {
             if (grey) p.DashStyle = DashStyle.Dash;
-            e.Graphics.DrawPath(p, Chip.Rounded(0, 0, Width - 1, Height - 1, 8));
+            using (var gp = Chip.Rounded(0, 0, Width - 1, Height - 1, 8)) e.Graphics.DrawPath(p, gp);
         }
     }
 }
@@ -33,9 +33,9 @@ class ProgBar : Control {
     public int Value { get { return v; } set { v = Math.Max(0, Math.Min(100, value)); Invalidate(); } }
     protected override void OnPaint(PaintEventArgs e) {
         var g = e.Graphics; g.Clear(Parent.BackColor); g.SmoothingMode = SmoothingMode.AntiAlias;
-        using (Brush b = new SolidBrush(LoaderForm.Dark)) g.FillPath(b, Chip.Rounded(0, 0, Width - 1, Height - 1, 5));
+        using (Brush b = new SolidBrush(LoaderForm.Dark)) using (var gp = Chip.Rounded(0, 0, Width - 1, Height - 1, 5)) g.FillPath(b, gp);
         int w = Width * v / 100;
-        if (w > 10) using (Brush b = new SolidBrush(LoaderForm.Green)) g.FillPath(b, Chip.Rounded(0, 0, w - 1, Height - 1, 5));
+        if (w > 10) using (Brush b = new SolidBrush(LoaderForm.Green)) using (var gp = Chip.Rounded(0, 0, w - 1, Height - 1, 5)) g.FillPath(b, gp);
     }
 }
 
@@ -43,6 +43,6 @@ class ErrBox : Panel {
     public ErrBox() { BackColor = ColorTranslator.FromHtml("#3d1416"); }
     protected override void OnPaint(PaintEventArgs e) {
         base.OnPaint(e);
-        using (var p = new Pen(LoaderForm.Red)) e.Graphics.DrawPath(p, Chip.Rounded(0, 0, Width - 1, Height - 1, 8));
+        using (var p = new Pen(LoaderForm.Red)) using (var gp = Chip.Rounded(0, 0, Width - 1, Height - 1, 8)) e.Graphics.DrawPath(p, gp);
     }
 }
