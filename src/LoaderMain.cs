@@ -31,7 +31,7 @@ internal static class Hub
 
     public class Latest { public string Version, Url, Sha256, Sig; }
 
-    /// <summary>pubkey RSA 2048 ของ publisher</summary>
+    /// <summary>pubkey RSA 3072 ของ publisher</summary>
     public const string PubKeyXml = "<RSAKeyValue><Modulus>4BH3MNypmdXnu/M8XyJA7roMnyQzb7ykYRkBeXDkWyvR9KDKRST7LqiQyP6LIUNYukV6OYuNeIYClFPIk2UOWuvOJi8zVLmruOZiJ/VW4k6zd5oRp3A9Qd+Yl92+faaJV4FGb5PngzQ9AQyRQwxpMoVi69Wfzg8hsGINPtLZWIGEvQC7a6Uzxum9OozjfH3v0D921fvFO9FxhCmEA65/ZGnWQf9qVzh0tweQ5ae32y+aGD6K0Cts8+S7e6iXINgf0MLFPd1C0yVkas4/7h3zREW/fjl8mBbIsf06Iuwqzvjf+kfAIo/vAkLKJGcyzEIE6+ZsZiBs3bKSMcQ7AkEOL/0ASF2HIC0KKyrnU6XnqSXvebwTD1fNm2cxgBB8gfHazG7I79u89k0na+u9K0UJpRHvqs4VJ1HvvCsLsoWQeuXAgVuRm9Pa7rv2SsfPE4Tjr6Jao/VdP2VE0RbfQ2diiajPgu2QT7TIZ2pmcCpWedd0z6jokWNs7rswkY4MFizJ</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
     public static string PubKey = PubKeyXml;
 
@@ -55,7 +55,7 @@ internal static class Hub
         catch { return false; }
     }
 
-    static Hub() { try { ServicePointManager.SecurityProtocol = (SecurityProtocolType)(3072 | 12288); } catch { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; } }
+    static Hub() { try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; } catch { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; } }
 
     public static string J(string json, string key)
     {
