@@ -235,7 +235,7 @@ internal class LoaderForm : Form
     }
 
     /// <summary>แผ่นแต่ละขั้น: Dock Fill เต็มฟอร์ม ไม่คำนวณพิกัดเอง.</summary>
-    Panel NewPanel() { Panel p = new Panel { Dock = DockStyle.Fill, BackColor = Bg, Visible = false }; return p; }
+    Panel NewPanel() { return new Panel { Dock = DockStyle.Fill, BackColor = Bg, Visible = false }; }
 
     void Show(Panel p)
     {
@@ -417,8 +417,7 @@ internal class LoaderForm : Form
         Application.DoEvents();
         for (int n = 1; n <= 4; n++)
         {
-            bool isErr = (n == 4);
-            if (isErr) f.ShowError("ติดต่อเซิร์ฟเวอร์ไม่ได้ กรุณาตรวจอินเทอร์เน็ตแล้วกดลองใหม่");
+            if (n == 4) f.ShowError(Hub.ErrNet);
             else f.GoStep(n);
             if (n == 3) { f.prog.Value = 100; f.lDone.Visible = true; f.bOpen.Enabled = true; f.lStatus.Text = "v1.0.13 ตรวจสอบ SHA256 ผ่าน"; }
             Application.DoEvents();
