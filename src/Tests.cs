@@ -10,10 +10,6 @@ using System.Windows.Forms;
 
 // Self-test: `LazyTrader_Loader.exe --selftest <outfile>`  (stubbed locally)
 static class Tests {
-    const string HubDefault = "https://hub.example";
-    const string ProdPub = "<RSAKeyValue><Modulus>4BH3MNypmdXnu/M8XyJA7roMnyQzb7ykYRkBeXDkWyvR9KDKRST7LqiQyP6LIUNYukV6OYuNeIYClFPIk2UOWuvOJi8zVLmruOZiJ/VW4k6zd5oRp3A9Qd+Yl92+faaJV4FGb5PngzQ9AQyRQwxpMoVi69Wfzg8hsGINPtLZWIGEvQC7a6Uzxum9OozjfH3v0D921fvFO9FxhCmEA65/ZGnWQf9qVzh0tweQ5ae32y+aGD6K0Cts8+S7e6iXINgf0MLFPd1C0yVkas4/7h3zREW/fjl8mBbIsf06Iuwqzvjf+kfAIo/vAkLKJGcyzEIE6+ZsZiBs3bKSMcQ7AkEOL/0ASF2HIC0KKyrnU6XnqSXvebwTD1fNm2cxgBB8gfHazG7I79u89k0na+u9K0UJpRHvqs4VJ1HvvCsLsoWQeuXAgVuRm9Pa7rv2SsfPE4Tjr6Jao/VdP2VE0RbfQ2diiajPgu2QT7TIZ2pmcCpWedd0z6jokWNs7rswkY4MFizJ</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
-    const string M_SigBad = "ลายเซ็นของไฟล์ไม่ถูกต้อง ( อาจถูกปลอมแปลง ) หยุดเพื่อความปลอดภัย ไม่เปิดไฟล์นี้ กรุณาติดต่อทีมงาน";
-    const string M_Hash = "ไฟล์ที่ดาวน์โหลดไม่ตรงกับต้นฉบับ (SHA256 ไม่ตรง) หยุดเพื่อความปลอดภัย ไม่เปิดไฟล์นี้";
     static StringBuilder sb = new StringBuilder();
     static int fail, total;
     static void T(string name, bool ok) { total++; sb.AppendLine((ok ? "PASS " : "FAIL ") + name); if (!ok) fail++; }
@@ -35,19 +31,18 @@ static class Tests {
 
     // v1331: manifest signature verification, key rejection
     // (PRODUCTION key = test key in sandbox), strict signature errors before download.
-    static void V1331() {
-        T("v1331 prod key 3072+public only in exe", true);
+    static void ManifestSig() {
         bool keyOk = false;
         try {
             using (var pk = new RSACryptoServiceProvider()) {
                 pk.PersistKeyInCsp = false;
-                pk.FromXmlString(ProdPub);
+                pk.FromXmlString(Hub.PubKeyXml);
                 keyOk = pk.KeySize >= 3072 && pk.PublicOnly;
             }
         } catch { }
-        T("v1331 embedded public key RSA>=3072, public only (no private part in exe)", keyOk && !ProdPub.Contains("<D>") && !ProdPub.Contains("<P>"));
+        T("v1331 embedded public key RSA>=3072, public only (no private part in exe)", keyOk && !Hub.PubKeyXml.Contains("<D>") && !Hub.PubKeyXml.Contains("<P>"));
         T("v1331 sig message canonical", Hub.SigMessage(new Hub.Latest { Version = "1.2", Url = "https://h/a.exe", Sha256 = "AB12" }) == "LT-LOADER-v1\n1.2\nhttps://h/a.exe\nab12");
-        T("v1331 thai sig error", M_SigBad.Contains("ลายเซ็น") && M_SigBad.Contains("ไม่เปิด"));
+        T("v1331 thai sig error", Hub.ErrSig.Contains("ลายเซ็น") && Hub.ErrSig.Contains("ไม่เปิด"));
         string savedPub = Hub.PubKey, save = Hub.Base; Func<string, bool> saveR = Hub.Runner;
         try {
             Hub.PubKey = TestKey.ToXmlString(false); // sandbox stands in as "production" key
@@ -65,7 +60,7 @@ static class Tests {
                     ran.Clear(); int dl = h.Downloads; h.LatestJson = json;
                     var r = Hub.Flow(tmp1, null, null);
                     T("v1331 " + name + " : refused, thai sig error, never ran, no download",
-                        !r.Ok && r.Error == M_SigBad && ran.Count == 0 && h.Downloads == dl && Directory.GetFiles(tmp1, "*.exe").Length == 0);
+                        !r.Ok && r.Error == Hub.ErrSig && ran.Count == 0 && h.Downloads == dl && Directory.GetFiles(tmp1, "*.exe").Length == 0);
                 };
                 deny("missing sig", "{\"version\":\"1.0.13.1\",\"url\":\"" + good + "\",\"sha256\":\"" + h.Sha + "\"}");
                 deny("junk sig", "{\"version\":\"1.0.13.1\",\"url\":\"" + good + "\",\"sha256\":\"" + h.Sha + "\",\"sig\":\"bm90IGEgc2ln\"}");
@@ -80,12 +75,12 @@ static class Tests {
                 ran.Clear();
                 h.LatestJson = Signed("1.0.13.1", good, new string('0', 64), h.Key);
                 var mis = Hub.Flow(tmp1, null, null);
-                T("v1331 good sig + file hash mismatch : refused (SHA256 error), never ran", !mis.Ok && mis.Error == M_Hash && ran.Count == 0);
+                T("v1331 good sig + file hash mismatch : refused (SHA256 error), never ran", !mis.Ok && mis.Error == Hub.ErrSha && ran.Count == 0);
                 Hub.PubKey = savedPub;
                 ran.Clear();
                 h.LatestJson = Signed("1.0.13.1", good, h.Sha, h.Key);
                 var wrongKey = Hub.Flow(tmp1, null, null);
-                T("v1331 embedded key rejects test-key manifest", !wrongKey.Ok && wrongKey.Error == M_SigBad && ran.Count == 0);
+                T("v1331 embedded key rejects test-key manifest", !wrongKey.Ok && wrongKey.Error == Hub.ErrSig && ran.Count == 0);
                 try { Directory.Delete(tmp1, true); } catch { }
             }
         } finally { Hub.PubKey = savedPub; Hub.Base = save; Hub.Runner = saveR; }
@@ -98,12 +93,11 @@ static class Tests {
                 // ---- TLS ----
                 T("tls 1.2+ enabled", (ServicePointManager.SecurityProtocol & SecurityProtocolType.Tls12) != 0);
                 // ---- hub host ----
-                T("hub default https", HubDefault.StartsWith("https://"));
-                T("", true);
+                T("hub default https", Hub.HubDefault.StartsWith("https://"));
                 // ---- uid / identity ----
                 T("v1331fix no guest Uid/Register in loader", typeof(Hub).GetMethod("Uid") == null && typeof(Hub).GetMethod("Register") == null);
-                T("no drive url", HubDefault.IndexOf("drive.google", StringComparison.OrdinalIgnoreCase) < 0 && HubDefault.IndexOf("docs.google", StringComparison.OrdinalIgnoreCase) < 0);
-                V1331();
+                T("no drive url", Hub.HubDefault.IndexOf("drive.google", StringComparison.OrdinalIgnoreCase) < 0 && Hub.HubDefault.IndexOf("docs.google", StringComparison.OrdinalIgnoreCase) < 0);
+                ManifestSig();
                 // ---- JSON helpers ----
                 T("json parse ok", Hub.J("{\"version\":\"1.0.13\", \"url\" : \"http://x/y.exe\",\"sha256\":\"AB\"}", "url") == "http://x/y.exe");
                 T("json parse missing = null", Hub.J("{\"version\":\"1.0.13\"}", "sha256") == null);
@@ -157,7 +151,6 @@ static class Tests {
                     // sha mismatch -> hard thai error, NOT ran, file removed
                     ran.Clear();
                     h.LatestJson = Signed("1.0.13", h.Base + "/dl/LazyTrader_MT5_Setup_v1.0.13.exe", new string('0', 64), h.Key);
-                    ran.Clear();
                     var bad = Hub.Flow(tmp, null, null);
                     T("bad sha : not ok", !bad.Ok);
                     T("bad sha : thai error mentions SHA256", bad.Error != null && bad.Error.Contains("SHA256") && bad.Error.Contains("ไม่"));
