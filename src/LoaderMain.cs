@@ -2,7 +2,6 @@ using System;
 using System.Drawing.Text;
 using System.Security.Cryptography;
 using System.Text;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
