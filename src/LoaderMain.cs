@@ -265,7 +265,7 @@ internal class LoaderForm : Form
 
     static void Open(string u) { try { Process.Start(u); } catch { } }
 
-    // ===== เริ่มทำขั้น 1 =====
+    // ===== ขั้น 1: ล็อกอินด้วย Gmail แล้วไป ขั้น 2 =====
     Panel Step1()
     {
         Panel p = NewPanel();
